@@ -232,7 +232,7 @@ public class EldenixPlatform : ReflectedAttributeDriverEntity
             {
                 // A skipped endpoint is absent from seen, so any child it had before is removed
                 // below.
-                if (ep.Kind == EldenixKind.Unsupported) continue;
+                if (ep.Kind == EldenixKind.None) continue;
 
                 var controllerId = ControllerIdFor(ep);
                 // Distinct Eldenix ids can clean to the same controller id ("a.b" and "a/b" both
