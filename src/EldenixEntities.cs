@@ -70,7 +70,7 @@ public class SceneControllerSceneSaveResult
  * refresh. */
 public abstract class EldenixChild : ReflectedAttributeDriverEntity
 {
-    protected readonly EldenixActions Actions;
+    internal EldenixActions Actions;
 
     protected EldenixChild(string controllerId, EldenixEndpoint endpoint, EldenixActions actions) : base(controllerId)
     {
@@ -453,7 +453,7 @@ public class EldenixSceneItem : ExtensionObject
 
 public class EldenixScenes : EldenixExtension
 {
-    private readonly EldenixClient _client;
+    internal EldenixClient Client;
     private EldenixSceneItem[] _scenes = new EldenixSceneItem[0];
     private string _status = "";
 
@@ -461,7 +461,7 @@ public class EldenixScenes : EldenixExtension
         string driverDataDirectory, IComponentLogger logger)
         : base(controllerId, null, actions, driverDataDirectory, logger, "Scenes.xml")
     {
-        _client = client;
+        Client = client;
     }
 
     [EntityProperty(Id = "sceneList"), EntityPropertyMetadata(ExtensionUiProperty = true)]
@@ -475,7 +475,7 @@ public class EldenixScenes : EldenixExtension
     {
         // A null or empty id is ignored without contacting the client.
         if (string.IsNullOrEmpty(sceneId)) return;
-        _client.PlayScene(sceneId);
+        Client.PlayScene(sceneId);
         // An id that matches no listed scene is still played, but the status is left as it was.
         // With duplicate ids, the last match's name wins.
         foreach (var s in _scenes)

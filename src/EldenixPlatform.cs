@@ -216,12 +216,14 @@ public class EldenixPlatform : ReflectedAttributeDriverEntity
             var removed = new List<string>();
             var managed = new Dictionary<string, PlatformManagedDevice>();
 
-            // The scenes child is made once and kept across every later home.
+            // The scenes child is made once and kept across every later home, sending through the
+            // current client.
             if (_scenesChild == null)
             {
                 _scenesChild = new EldenixScenes(ScenesControllerId, _client, _actions, _dataDirectory, _childLogger);
                 added.Add(new ConfigurableDriverEntity(ScenesControllerId, _scenesChild, null));
             }
+            _scenesChild.Client = _client;
             // Listed even with zero scenes, so the scenes device never disappears.
             managed[ScenesControllerId] = new PlatformManagedDevice(
                 "Eldenix Scenes", "Eldenix", "Scenes", null, DeviceUxCategory.Other,
@@ -258,7 +260,7 @@ public class EldenixPlatform : ReflectedAttributeDriverEntity
                     _children[controllerId] = child;
                     added.Add(new ConfigurableDriverEntity(controllerId, child, null));
                 }
-                else child.Endpoint = ep;
+                else { child.Endpoint = ep; child.Actions = _actions; }
 
                 managed[controllerId] = new PlatformManagedDevice(
                     ep.Label, "Eldenix", ModelFor(ep), ep.Id, CategoryFor(ep.Kind),
