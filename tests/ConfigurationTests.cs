@@ -26,7 +26,10 @@ public class ConfigurationTests
             Assert.Equal(new[] { "EldenixUserId" }, config.Apply(apply, Values("127.0.0.1", " ", "l")).ItemErrors.Keys);
             Assert.Equal(new[] { "EldenixListenId" }, config.Apply(apply, Values("127.0.0.1", "u", "")).ItemErrors.Keys);
             Assert.Equal(new[] { "_Host_" }, config.Apply(apply, Values("bad host", "u", "l")).ItemErrors.Keys);
+            Assert.Empty(logs);
             Assert.Null(config.Apply(apply, Values("127.0.0.1", "u", "l")));
+            for (int i = 0; i < 100 && logs.Count == 0; i++) System.Threading.Thread.Sleep(50);
+            lock (logs) Assert.StartsWith("Info OTHR - Eldenix: Connecting to ws://127.0.0.1:1/wsapi?", logs[0]);
         }
     }
 }
