@@ -15,7 +15,7 @@ public class ConfigurationTests
     }
 
     [Fact]
-    public void ApplyReportsEachItemsErrorAndAcceptsAGoodSet()
+    public async System.Threading.Tasks.Task ApplyReportsEachItemsErrorAndAcceptsAGoodSet()
     {
         var logs = new List<string>();
         using (var driver = new EntryPoint().CreateDriverControllerInstance(
@@ -28,7 +28,7 @@ public class ConfigurationTests
             Assert.Equal(new[] { "_Host_" }, config.Apply(apply, Values("bad host", "u", "l")).ItemErrors.Keys);
             Assert.Empty(logs);
             Assert.Null(config.Apply(apply, Values("127.0.0.1", "u", "l")));
-            for (int i = 0; i < 100 && logs.Count == 0; i++) System.Threading.Thread.Sleep(50);
+            for (int i = 0; i < 100 && logs.Count == 0; i++) await System.Threading.Tasks.Task.Delay(50);
             lock (logs) Assert.StartsWith("Info OTHR - Eldenix: Connecting to ws://127.0.0.1:1/wsapi?", logs[0]);
         }
     }

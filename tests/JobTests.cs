@@ -84,9 +84,10 @@ public class JobTests
         {
             h.Run(Harness.Light, "light:on");
             Assert.Equal("true", h.Get(Harness.Light, "light:isOn"));
+            await h.Until(() => h.HubSaw("set_endpoint d1__light OnOff=true"));
             h.Run(Harness.Light, "light:off");
-            Assert.Equal("false", h.Get(Harness.Light, "light:isOn"));
-            await h.Until(() => h.HubSaw("set_endpoint d1__light OnOff=true") && h.HubSaw("set_endpoint d1__light OnOff=false"));
+            // The hub echoes each value, so the light settles on the last one.
+            await h.Until(() => h.HubSaw("set_endpoint d1__light OnOff=false") && h.Get(Harness.Light, "light:isOn") == "false");
         }
     }
 
@@ -98,9 +99,9 @@ public class JobTests
             h.Run(Harness.Dimmer, "lightDimmer:setLevel", 0.5);
             Assert.Equal("0.5050505050505051", h.Get(Harness.Dimmer, "lightDimmer:level"));
             h.Run(Harness.Dimmer, "lightDimmer:raise", "High");
-            await h.Until(() => h.HubSaw("set_endpoint d1__dimmer Slider=99"));
+            // The hub echoes each step, so the level settles on the last one.
+            await h.Until(() => h.HubSaw("set_endpoint d1__dimmer Slider=99") && h.Get(Harness.Dimmer, "lightDimmer:level") == "1");
             Assert.True(h.HubSaw("Slider=50") && h.HubSaw("Slider=60"));
-            Assert.Equal("1", h.Get(Harness.Dimmer, "lightDimmer:level"));
             h.Run(Harness.Dimmer, "lightDimmer:raise", "Low");
         }
     }
@@ -113,13 +114,15 @@ public class JobTests
             foreach (var c in new[] { "open", "close", "stop" }) h.Run(Harness.Shutter, c);
             h.Run(Harness.Shutter, "extension:setPropertyValue", "position", 80);
             Assert.Equal("80% open", h.Get(Harness.Shutter, "shadeStatus"));
+            await h.Until(() => h.HubSaw("Slider=80"));
             h.Run(Harness.Shutter, "extension:doCommand", "setPosition", 0);
-            Assert.Equal("icArrowDown", h.Get(Harness.Shutter, "shadeIcon"));
+            await h.Until(() => h.Get(Harness.Shutter, "shadeIcon") == "icArrowDown");
             foreach (var c in new[] { "open", "stop", "tiltUp", "tiltDown" }) h.Run(Harness.Shade, c);
             var expected = new[] { "UpDown=1 \"startLevel\"", "UpDown=0 \"startLevel\"", "UpDown=0 \"stopLevel\"", "Slider=80", "Slider=0",
                 "OpenClose=\"up\" \"startLevel\"", "Tilt=\"up\" \"startLevel\"", "Tilt=\"down\" \"startLevel\"" };
             await h.Until(() => h.HubLines.Count(l => l.StartsWith("set_endpoint")) == expected.Length);
-            Assert.Equal(expected, h.HubLines.Where(l => l.StartsWith("set_endpoint")).Select(l => l.Split(' ', 3)[2]));
+            // The client sends fire and forget, so the order at the hub is not fixed.
+            Assert.Equal(expected.OrderBy(l => l), h.HubLines.Where(l => l.StartsWith("set_endpoint")).Select(l => l.Split(' ', 3)[2]).OrderBy(l => l));
         }
     }
 
@@ -137,13 +140,13 @@ public class JobTests
             await h.Until(() => h.Saw(Ac + " setpoint = 23") && h.Get(Ac, "setpoint") == "24");
             h.Run(Ac, "warmer");
             h.Run(Ac, "cooler");
-            Assert.Equal("Heat 24°", h.Get(Ac, "climateStatus"));
+            await h.Until(() => h.HubSaw("st=-1") && h.Get(Ac, "climateStatus") == "Heat 24°");
             h.Run(Ac, "togglePower");
             Assert.Equal("Off", h.Get(Ac, "climateStatus"));
             await h.Until(() => h.HubSaw("onoff=false"));
             // The client sends fire and forget, so the order at the hub is not fixed.
-            Assert.Equal(new[] { "fspeed=h", "mode=heat", "onoff=false", "onoff=true", "st=+1", "st=+1", "st=+1", "st=-1" },
-                h.HubLines.Where(l => l.StartsWith("set_endpoint")).Select(l => l.Split(' ')[2]).OrderBy(l => l, System.StringComparer.Ordinal));
+            Assert.Equal(new[] { "fspeed=h", "mode=heat", "onoff=false", "onoff=true", "st=+1", "st=+1", "st=+1", "st=-1" }.OrderBy(l => l),
+                h.HubLines.Where(l => l.StartsWith("set_endpoint")).Select(l => l.Split(' ')[2]).OrderBy(l => l));
         }
     }
 

@@ -108,14 +108,14 @@ public class RuleTests
     [Fact]
     public async Task ARampStopsAtTheLimitAndOnRelease()
     {
-        using (var dimmer = new EldenixDimmer("d", Dimmer("true", "95"), _actions))
+        using (var up = new EldenixDimmer("u", Dimmer("true", "95"), _actions))
+        using (var down = new EldenixDimmer("d", Dimmer("true", "95"), _actions))
         {
-            dimmer.LightDimmerRaise(CommandFunction.High);
+            up.LightDimmerRaise(CommandFunction.High);
+            down.LightDimmerLower(CommandFunction.High);
+            down.LightDimmerLower(CommandFunction.Low);
             await Task.Delay(1000);
-            dimmer.LightDimmerLower(CommandFunction.High);
-            dimmer.LightDimmerLower(CommandFunction.Low);
-            await Task.Delay(600);
-            Assert.Equal(new[] { "Slider=99", "Slider=89" }, _sent);
+            Assert.Equal(new[] { "Slider=99", "Slider=85" }, _sent);
         }
     }
 }
