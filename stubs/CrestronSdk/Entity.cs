@@ -223,7 +223,6 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
     public sealed class DataDrivenConfigurationControllerArgs
     {
-        public string ControllerId { get; private set; }
         public IList<ConfigurationItem> Items { get; private set; }
 
         /// <summary>Reads the configuration view, the driver's embedded resource ending in ConfigurationView.json.</summary>
@@ -237,7 +236,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
                 using (var stream = assembly.GetManifestResourceStream(name))
                     items = JsonSerializer.Deserialize<List<ConfigurationItem>>(stream,
                         new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            return new DataDrivenConfigurationControllerArgs { ControllerId = controllerId, Items = items };
+            return new DataDrivenConfigurationControllerArgs { Items = items };
         }
     }
 

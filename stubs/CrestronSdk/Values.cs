@@ -67,14 +67,13 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
     /// <summary>What an Apply of the configuration gives back: the error of each item that failed.</summary>
     public sealed class ConfigurationItemErrors
     {
+        /// <summary>message: a text for the whole view, not shown by this stand-in.</summary>
         public ConfigurationItemErrors(IDictionary<string, string> itemErrors, string message)
         {
             ItemErrors = itemErrors ?? new Dictionary<string, string>();
-            Message = message;
         }
 
         public IDictionary<string, string> ItemErrors { get; private set; }
-        public string Message { get; private set; }
     }
 }
 
