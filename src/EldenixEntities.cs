@@ -138,6 +138,7 @@ public class EldenixDimmer : EldenixSwitch
     private double _level;                // 0..1
     private Timer _ramp;                  // High/Low: ramp while held
     private double _rampStep;
+    private readonly object _rampLock = new object();   // one press, release or tick at a time
 
     public EldenixDimmer(string controllerId, EldenixEndpoint endpoint, EldenixActions actions)
         : base(controllerId, endpoint, actions)
@@ -176,19 +177,24 @@ public class EldenixDimmer : EldenixSwitch
 
     private void Ramp(CommandFunction action, double step)
     {
-        // Any earlier ramp is always stopped first, so a new press or a release never leaves a
-        // second timer running.
-        StopRamp();
-        if (action == CommandFunction.Low) return;   // release the button
-
-        StepLevel(step);
-        if (action == CommandFunction.High)
+        lock (_rampLock)
         {
-            _rampStep = step;
-            // The first step has already been applied, so a held button adds 10 % every 400 ms,
-            // taking about 4 s from off to full. The callback runs on a thread-pool thread and
-            // reads _rampStep on each tick.
-            _ramp = new Timer(_ => StepLevel(_rampStep), null, 400, 400);
+            // Any earlier ramp is always stopped first, so a new press or a release never leaves a
+            // second timer running.
+            StopRamp();
+            if (action == CommandFunction.Low) return;   // release the button
+
+            StepLevel(step);
+            if (action == CommandFunction.High)
+            {
+                _rampStep = step;
+                // The first step has already been applied, so a held button adds 10 % every 400 ms,
+                // taking about 4 s from off to full. The callback runs on a thread-pool thread under
+                // the same lock, and a tick of a timer that has since been stopped or replaced does
+                // nothing.
+                Timer ramp = null;
+                ramp = _ramp = new Timer(_ => { lock (_rampLock) if (_ramp == ramp) StepLevel(_rampStep); }, null, 400, 400);
+            }
         }
     }
 
@@ -225,7 +231,7 @@ public class EldenixDimmer : EldenixSwitch
             "lightDimmer:level", v => new DriverEntityValue(v));
     }
 
-    public override void Dispose() { StopRamp(); base.Dispose(); }
+    public override void Dispose() { lock (_rampLock) StopRamp(); base.Dispose(); }
 }
 
 /* A UI-hosted entity: a UI definition file plus the two built-in
