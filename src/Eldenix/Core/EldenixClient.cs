@@ -251,9 +251,9 @@ namespace Eldenix.Core
 
                 // A separate linked source stops the home timer when the receive loop ends,
                 // without cancelling the run loop.
-                using (var connectCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                using (var timerCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
                 {
-                    var timer = HomeTimerAsync(ws, connectCts.Token);
+                    var timer = HomeTimerAsync(ws, timerCts.Token);
                     try
                     {
                         await ReceiveLoopAsync(ws, ct).ConfigureAwait(false);
@@ -262,7 +262,7 @@ namespace Eldenix.Core
                     {
                         // The timer is stopped and the socket unpublished before the using
                         // disposes ws, and awaiting the timer means it no longer touches ws.
-                        connectCts.Cancel();
+                        timerCts.Cancel();
                         _ws = null;
                         try { await timer.ConfigureAwait(false); } catch { }
                     }

@@ -207,9 +207,9 @@ namespace Eldenix.Core
 
                     var options = Json.Arr(item, "options");
                     if (options != null)
-                        foreach (var raw2 in options)
+                        foreach (var rawOption in options)
                         {
-                            var o = raw2 as Dictionary<string, object>;
+                            var o = rawOption as Dictionary<string, object>;
                             if (o == null) continue;
                             object val; o.TryGetValue("value", out val);
                             e.Options.Add(new EldenixOption
