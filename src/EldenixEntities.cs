@@ -153,7 +153,7 @@ public class EldenixDimmer : EldenixSwitch
     public DriverEntityValueRelativeRange LightDimmerLevelRange
     {
         // Each step is 1/99 of the range, about 0.0101.
-        get { return new DriverEntityValueRelativeRange(1.0 / 99.0); }
+        get { return new DriverEntityValueRelativeRange(1.0 / EldenixActions.MaxLevel); }
     }
 
     [EntityCommand(Id = "lightDimmer:setLevel")]
@@ -324,7 +324,7 @@ public class EldenixShade : EldenixExtension
         double? lvl = Endpoint.Level;
         // An unknown level gives position 0. A level of 99 or more counts as fully open. For
         // example, 98.6 becomes 99, 99.2 becomes 100 and 120 becomes 100.
-        long p = lvl == null ? 0L : (long)Math.Round(Math.Min(100, lvl.Value >= 99 ? 100 : lvl.Value));
+        long p = lvl == null ? 0L : (long)Math.Round(Math.Min(100, lvl.Value >= EldenixActions.MaxLevel ? 100 : lvl.Value));
         Update(ref _position, p, "position", v => new DriverEntityValue(v));
         // The status is empty while the level is unknown. For example, 42 shows "42% open".
         UpdateText(ref _status, lvl == null ? "" : p <= 0 ? "Closed" : p >= 100 ? "Open"
