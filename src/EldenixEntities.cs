@@ -413,10 +413,8 @@ public class EldenixClimate : EldenixExtension
         EldenixEndpoint ep = Endpoint;
         Update(ref _power, ep.IsOn, "power", v => new DriverEntityValue(v));
 
-        string mode = EldenixActions.AcModeOf(ep);
-        string fan = EldenixActions.AcFanOf(ep);
-        UpdateText(ref _mode, mode, "mode");
-        UpdateText(ref _fan, fan, "fan");
+        UpdateText(ref _mode, EldenixActions.AcModeOf(ep), "mode");
+        UpdateText(ref _fan, EldenixActions.AcFanOf(ep), "fan");
 
         int? sp = EldenixActions.AcSetpointOf(ep);
         // An unknown setpoint keeps the last value (22 at first), so warmer and cooler still step

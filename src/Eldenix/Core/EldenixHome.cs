@@ -50,7 +50,7 @@ namespace Eldenix.Core
             {
                 // never the scene slider
                 foreach (var o in Options)
-                    if ((o.Type == "on_off") && o.Id != "scene_slider") return o;
+                    if (o.Type == "on_off" && o.Id != "scene_slider") return o;
                 return null;
             }
         }
