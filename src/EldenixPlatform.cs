@@ -14,12 +14,9 @@ using Eldenix.Core;
 /// own sub-driver. Scenes go to a Scene Controller sub-driver of their own.
 public class EldenixPlatform : ReflectedAttributeDriverEntity
 {
-    // The configuration view pieces.
+    // The configuration view pieces. These ids name the configuration view's items and must
+    // match the keys ApplyConfigurationItems receives.
     public const string HostItem   = "_Host_";
-    /// <summary>
-    /// These ids name the configuration view's items and must match the keys
-    /// ApplyConfigurationItems receives.
-    /// </summary>
     public const string PortItem   = "_Port_";
     public const string UserItem   = "EldenixUserId";
     public const string ListenItem = "EldenixListenId";
@@ -45,14 +42,11 @@ public class EldenixPlatform : ReflectedAttributeDriverEntity
     private readonly Dictionary<string, EldenixChild> _children = new Dictionary<string, EldenixChild>();
     private readonly EldenixSettings _settings = new EldenixSettings();
 
-    // What the configuration view holds between Applies.
+    // What the configuration view holds between Applies. Defaults stand until an Apply supplies
+    // a value; an item left out of a later Apply keeps its last value.
     private string _host = "server.example";
     private string _user = "";
     private string _listenId = "";
-    /// <summary>
-    /// Defaults stand until an Apply supplies a value; an item left out of a later Apply keeps its
-    /// last value.
-    /// </summary>
     private long _port = 443;
 
     public EldenixPlatform(DriverControllerCreationArgs args, DriverImplementationResources resources) : base("$root")
